@@ -138,13 +138,13 @@ static partial class CaiDat
             try { Registry.CurrentUser.DeleteSubKeyTree(KEY); } catch { }
         }
         // The folder holds the running uninstaller copy, so it cannot be deleted in-process; a
-        // detached cmd waits 2 seconds for this process to exit, then removes it. The message
-        // below must not block that wait past it only if cmd starts first, which it does here.
+        // detached cmd waits 2 seconds for this process to exit, then removes it. It is started
+        // only once the message below is closed, so the wait counts from then, however long that takes.
         ProcessStartInfo psi = new ProcessStartInfo("cmd.exe", "/c timeout /t 2 /nobreak >nul & rmdir /s /q \"" + Dest + "\"");
         psi.WindowStyle = ProcessWindowStyle.Hidden;
         psi.CreateNoWindow = true;
-        Process.Start(psi);
         Hoi("Đã gỡ xong Xưởng Mã QR.", MessageBoxButtons.OK, MessageBoxIcon.Information);
+        Process.Start(psi);
     }
 
     static void GhiTaiNguyen(string ten, string dich)
