@@ -31,11 +31,11 @@ static partial class CaiDat
     static string Root(Environment.SpecialFolder sf, string sub)
     {
         if (TEST == null) return Environment.GetFolderPath(sf);
-        return System.IO.Path.Combine(TEST, sub);
+        return Path.Combine(TEST, sub);
     }
-    static string Dest { get { return System.IO.Path.Combine(Root(Environment.SpecialFolder.LocalApplicationData, "local"), "XuongMaQR"); } }
-    static string Desktop { get { return System.IO.Path.Combine(Root(Environment.SpecialFolder.DesktopDirectory, "desk"), "Xưởng Mã QR.lnk"); } }
-    static string Menu { get { return System.IO.Path.Combine(Root(Environment.SpecialFolder.Programs, "prog"), TEN); } }
+    static string Dest { get { return Path.Combine(Root(Environment.SpecialFolder.LocalApplicationData, "local"), "XuongMaQR"); } }
+    static string Desktop { get { return Path.Combine(Root(Environment.SpecialFolder.DesktopDirectory, "desk"), "Xưởng Mã QR.lnk"); } }
+    static string Menu { get { return Path.Combine(Root(Environment.SpecialFolder.Programs, "prog"), TEN); } }
 
     static DialogResult Hoi(string m, MessageBoxButtons b, MessageBoxIcon i)
     {
@@ -60,25 +60,25 @@ static partial class CaiDat
     {
         // The HTML file decides whether this is an update; rewriting it keeps the browser's stored
         // history because the file URL stays the same.
-        bool daCai = File.Exists(System.IO.Path.Combine(Dest, "Xuong Ma QR.html"));
+        bool daCai = File.Exists(Path.Combine(Dest, "Xuong Ma QR.html"));
         string chao = daCai ? "Máy này đã có Xưởng Mã QR.\nCập nhật lên bản mới? (Lịch sử mã cũ vẫn giữ nguyên)" : "Cài Xưởng Mã QR vào máy này?\n\nApp tạo mã QR đẹp, dùng mãi không hết hạn, chạy không cần mạng.";
         if (Hoi(chao, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
             return;
 
         Directory.CreateDirectory(Dest);
-        string htmlDest = System.IO.Path.Combine(Dest, "Xuong Ma QR.html");
-        string icoDest = System.IO.Path.Combine(Dest, "app.ico");
+        string htmlDest = Path.Combine(Dest, "Xuong Ma QR.html");
+        string icoDest = Path.Combine(Dest, "app.ico");
         GhiTaiNguyen("app.html", htmlDest);
         GhiTaiNguyen("app.ico", icoDest);
 
         // File go cai dat: copy chinh file exe nay thanh XuongMaQR-GoCaiDat.exe trong thu muc cai.
-        string unExe = System.IO.Path.Combine(Dest, "XuongMaQR-GoCaiDat.exe");
+        string unExe = Path.Combine(Dest, "XuongMaQR-GoCaiDat.exe");
         // Copies the running exe into the install folder so uninstall still works after the
         // original download is deleted.
         string nowExe = Assembly.GetExecutingAssembly().Location;
         // When run as the installed uninstaller copy itself, copying onto its own path would fail
         // on the locked file, so the copy is skipped.
-        if (!string.Equals(System.IO.Path.GetFullPath(nowExe), System.IO.Path.GetFullPath(unExe), StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(Path.GetFullPath(nowExe), Path.GetFullPath(unExe), StringComparison.OrdinalIgnoreCase))
             File.Copy(nowExe, unExe, true);
 
         string browser = TimTrinhDuyet();
@@ -93,10 +93,10 @@ static partial class CaiDat
 
         // Both shortcut folders must exist before IPersistFile.Save writes into them.
         Directory.CreateDirectory(Menu);
-        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Desktop));
+        Directory.CreateDirectory(Path.GetDirectoryName(Desktop));
         TaoLoiTat(Desktop, target, args, icoDest, Dest, "Tạo mã QR đẹp, dùng mãi không hết hạn");
-        TaoLoiTat(System.IO.Path.Combine(Menu, "Xưởng Mã QR.lnk"), target, args, icoDest, Dest, "Tạo mã QR đẹp, dùng mãi không hết hạn");
-        TaoLoiTat(System.IO.Path.Combine(Menu, "Gỡ cài đặt Xưởng Mã QR.lnk"), unExe, "/go", unExe, Dest, "Gỡ Xưởng Mã QR khỏi máy");
+        TaoLoiTat(Path.Combine(Menu, "Xưởng Mã QR.lnk"), target, args, icoDest, Dest, "Tạo mã QR đẹp, dùng mãi không hết hạn");
+        TaoLoiTat(Path.Combine(Menu, "Gỡ cài đặt Xưởng Mã QR.lnk"), unExe, "/go", unExe, Dest, "Gỡ Xưởng Mã QR khỏi máy");
 
         // Dang ky muc goc trong Programs and Features.
         if (TEST == null)
@@ -167,11 +167,11 @@ static partial class CaiDat
         // Checked in order: Chrome machine-wide, Chrome 32-bit, Chrome per-user, then Edge; the
         // first existing path wins.
         string[] ung = new[] {
-            System.IO.Path.Combine(pf, @"Google\Chrome\Application\chrome.exe"),
-            System.IO.Path.Combine(pf86, @"Google\Chrome\Application\chrome.exe"),
-            System.IO.Path.Combine(local, @"Google\Chrome\Application\chrome.exe"),
-            System.IO.Path.Combine(pf86, @"Microsoft\Edge\Application\msedge.exe"),
-            System.IO.Path.Combine(pf, @"Microsoft\Edge\Application\msedge.exe"),
+            Path.Combine(pf, @"Google\Chrome\Application\chrome.exe"),
+            Path.Combine(pf86, @"Google\Chrome\Application\chrome.exe"),
+            Path.Combine(local, @"Google\Chrome\Application\chrome.exe"),
+            Path.Combine(pf86, @"Microsoft\Edge\Application\msedge.exe"),
+            Path.Combine(pf, @"Microsoft\Edge\Application\msedge.exe"),
         };
         foreach (string u in ung) if (File.Exists(u)) return u;
         return null;
